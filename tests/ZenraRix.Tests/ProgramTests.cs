@@ -64,6 +64,7 @@ namespace ZenraRix.Tests
         public string Reg(string key) => Path.Combine(Home, ".mono/registry/CurrentUser/software/microsoft/office", key);
         public string Local(string dir) => Path.Combine(Home, ".local/share/Microsoft", dir);
         public string Teams(string dir) => Path.Combine(Home, ".config/Microsoft/Teams", dir);
+        public string CredentialStore => Path.Combine(Home, ".cmdkey");
 
         public ElevatedRun()
         {
@@ -74,6 +75,10 @@ namespace ZenraRix.Tests
                 Directory.CreateDirectory(Local(dir));
             foreach (string dir in new[] { "Cache", "GPUCache", "Local Storage", "Backgrounds" })
                 Directory.CreateDirectory(Teams(dir));
+            File.WriteAllLines(CredentialStore, new[] {
+                "LegacyGeneric:target=MicrosoftOffice16_Data:SSPI:student@example.edu",
+                "LegacyGeneric:target=OneDrive Cached Credential Business - Business1",
+                "Domain:target=fileserver" });
 
             Directory.CreateDirectory(Path.Combine(Home, "apps"));
             Apps = new[] { "OUTLOOK", "TEAMS" }.Select(name =>
@@ -125,6 +130,13 @@ namespace ZenraRix.Tests
         {
             Assert.All(run.Apps, app => Assert.True(app.WaitForExit(5000)));
             Assert.EndsWith("OK", Tool.Step(run.Output, 1));
+        }
+
+        [Fact]
+        public void Step2DeletesOnlyMicrosoftCredentials()
+        {
+            Assert.Equal(new[] { "Domain:target=fileserver" }, File.ReadAllLines(run.CredentialStore));
+            Assert.EndsWith("OK", Tool.Step(run.Output, 2));
         }
 
         [Fact]
