@@ -71,8 +71,10 @@ namespace ZenraRix.Tests
             foreach (string key in new[] { "16.0/common/identity", "15.0/common/identity", "16.0/common/licensing",
                                            "15.0/common/licensing", "16.0/common/general" })
                 Directory.CreateDirectory(Reg(key));
-            foreach (string dir in new[] { "OneAuth", "IdentityCache", "Office/16.0/Licensing", "Office/16.0/Templates" })
+            foreach (string dir in new[] { "OneAuth", "IdentityCache", "Office/16.0/Licensing", "Office/16.0/Templates",
+                                           "OneDrive/settings" })
                 Directory.CreateDirectory(Local(dir));
+            File.Copy(Path.Combine(Tool.Stubs, "onedrive.exe"), Local("OneDrive/onedrive.exe"));
             foreach (string dir in new[] { "Cache", "GPUCache", "Local Storage", "Backgrounds" })
                 Directory.CreateDirectory(Teams(dir));
             File.WriteAllLines(CredentialStore, new[] {
@@ -150,6 +152,13 @@ namespace ZenraRix.Tests
                 Assert.False(Directory.Exists(run.Local(dir)), dir);
             Assert.True(Directory.Exists(run.Local("Office/16.0/Templates")));
             Assert.EndsWith("OK", Tool.Step(run.Output, 3));
+        }
+
+        [Fact]
+        public void Step4ResetsOneDrive()
+        {
+            Assert.False(Directory.Exists(run.Local("OneDrive/settings")));
+            Assert.EndsWith("OK", Tool.Step(run.Output, 4));
         }
 
         [Fact]
