@@ -22,7 +22,7 @@ namespace ZenraRix.Tests
         public static string NewHome() => Directory.CreateTempSubdirectory("zenrarix-").FullName;
 
         // Unelevated runs drop to the nobody user, with the exe copied into the HOME it can read.
-        public static string Run(string home, string path, bool elevated = true)
+        public static string Run(string home, string path, bool elevated = true, params string[] args)
         {
             var psi = new ProcessStartInfo(elevated ? "mono" : "setpriv")
             {
@@ -39,6 +39,8 @@ namespace ZenraRix.Tests
                     psi.ArgumentList.Add(a);
             }
             psi.ArgumentList.Add(exe);
+            foreach (string a in args)
+                psi.ArgumentList.Add(a);
             psi.Environment["HOME"] = home;
             psi.Environment["MONO_IOMAP"] = "all";
             psi.Environment["PATH"] = path;
@@ -121,6 +123,26 @@ namespace ZenraRix.Tests
                 string output = Tool.Run(home, Tool.SystemPath, elevated: false);
 
                 Assert.Contains("Administrator privileges required", output);
+                Assert.DoesNotContain("/5]", output);
+                Assert.True(Directory.Exists(cache));
+            }
+            finally { Directory.Delete(home, recursive: true); }
+        }
+
+        // A relaunched copy is given the name of the user who started it; elevated as another
+        // account, it would clear that account's profile.
+        [Fact]
+        public void ElevatedAsAnotherAccountRunsNoStep()
+        {
+            string home = Tool.NewHome();
+            try
+            {
+                string cache = Path.Combine(home, ".local/share/Microsoft/OneAuth");
+                Directory.CreateDirectory(cache);
+
+                string output = Tool.Run(home, Tool.SystemPath, true, "student");
+
+                Assert.Contains("nothing was changed", output);
                 Assert.DoesNotContain("/5]", output);
                 Assert.True(Directory.Exists(cache));
             }
